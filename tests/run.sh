@@ -11,7 +11,7 @@ run() {
 }
 has() { grep -qF -- "$1" <<<"$output" || { echo "  missing: $1"; ok=0; }; }
 lacks() { ! grep -qF -- "$1" <<<"$output" || { echo "  unexpected: $1"; ok=0; }; }
-row() { grep -qE "^$1 +$2 +[0-9]+$" <<<"$output" || { echo "  missing row: $1 $2"; ok=0; }; }
+matches() { grep -qE -- "$1" <<<"$output" || { echo "  missing: $1"; ok=0; }; }
 check() {
     if ((ok)); then passed=$((passed + 1)); echo "ok: $name"
     else failed=$((failed + 1)); echo "FAIL: $name"; echo "$output" | sed 's/^/    /'; fi
@@ -19,12 +19,12 @@ check() {
 
 run "default device"
 has "Found 1 device(s)."
-grep -qE '^Model: .+, Serial: .+, HW: .+$' <<<"$output" || { echo "  missing: Model line"; ok=0; }
+matches '^Model: .+, Serial: .+, HW: .+$'
 has "Wavelength count: 2048"
 has "Wavelength range: 340.00 ~ 1020.00 nm"
-grep -qE '^Current integration time: [0-9]+ us$' <<<"$output" || { echo "  missing: integration time"; ok=0; }
-row 0 340.000
-row 2047 1020.000
+matches '^Current integration time: [0-9]+ us$'
+matches "^0 +340.000 +[0-9]+$"
+matches "^2047 +1020.000 +[0-9]+$"
 has "(total 2048 points)"
 has "Selected: pixels 181..1384, count=1204"
 has "Done."
