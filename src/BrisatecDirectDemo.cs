@@ -117,6 +117,7 @@ class BrisatecDirectDemo
 
     static void Main()
     {
+        bool opened = false;
         try
         {
             int cnt = brisatec_direct_scan_devices();
@@ -130,6 +131,7 @@ class BrisatecDirectDemo
 
             // Always opens the first device, index 0, even when several are found.
             Require(brisatec_direct_open_device(0), "open_device");
+            opened = true;
 
             // 设备信息
             var info = new BrisatecDirectDeviceInfo();
@@ -159,9 +161,8 @@ class BrisatecDirectDemo
             uint curTime = 0;
             Require(brisatec_direct_get_integration_time(ref curTime), "get_integration_time");
             Console.WriteLine(string.Format("Current integration time: {0} us", curTime));
-            // The status of this call is not passed to Require, so a rejected value goes unnoticed
-            // and the spectrum is read with whatever time is then active. 50000 us is 50 ms.
-            brisatec_direct_set_integration_time(50000); // 50ms
+            // A rejected value stops here, before the spectrum is read. 50000 us is 50 ms.
+            Require(brisatec_direct_set_integration_time(50000), "set_integration_time"); // 50ms
 
             // 读取光谱
             ushort[] spectrum = new ushort[wlCount];
@@ -202,13 +203,14 @@ class BrisatecDirectDemo
                     range.start_pixel, range.end_pixel, range.count));
             }
 
-            // Reached only on the success path; an exception thrown after open skips the close.
             brisatec_direct_close_device();
             Console.WriteLine("Done.");
             WaitExit();
         }
         catch (Exception ex)
         {
+            if (opened)
+                brisatec_direct_close_device();
             Console.WriteLine(string.Format("Error: {0}", ex.Message));
             WaitExit();
         }

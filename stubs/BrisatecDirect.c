@@ -3,7 +3,9 @@
  * It simulates one kind of spectrometer so that the program runs where the real one can't be had.
  * Settings from the environment: BRISATEC_DEVICES (attached devices, default 1),
  * BRISATEC_PIXELS (pixel count, default 2048), BRISATEC_START_NM and BRISATEC_END_NM
- * (full wavelength range, default 340 and 1020).
+ * (full wavelength range, default 340 and 1020), BRISATEC_MAX_INTEGRATION_US (longest
+ * integration time accepted, default 10000000).
+ * A device still open when the program exits is reported on stderr.
  * Built as BrisatecDirect.dll.so beside the program, the name under which .NET on Linux finds it.
  */
 #include <math.h>
@@ -17,7 +19,6 @@
 #define ERROR_INVALID_ARGUMENT 3
 
 #define MIN_INTEGRATION_US 1000u
-#define MAX_INTEGRATION_US 10000000u
 #define DARK_COUNTS 500.0
 #define COUNTS_PER_MS 1000.0
 
@@ -83,6 +84,12 @@ void brisatec_direct_close_device(void)
     open_index = -1;
 }
 
+__attribute__((destructor)) static void report_left_open(void)
+{
+    if (open_index >= 0)
+        fprintf(stderr, "device %d left open\n", open_index);
+}
+
 int brisatec_direct_get_device_info(BrisatecDirectDeviceInfo *info)
 {
     if (open_index < 0)
@@ -139,7 +146,7 @@ int brisatec_direct_set_integration_time(unsigned int us)
 {
     if (open_index < 0)
         return ERROR_NOT_OPEN;
-    if (us < MIN_INTEGRATION_US || us > MAX_INTEGRATION_US)
+    if (us < MIN_INTEGRATION_US || us > setting("BRISATEC_MAX_INTEGRATION_US", 10000000))
         return ERROR_INVALID_ARGUMENT;
     integration_us = us;
     return SUCCESS;

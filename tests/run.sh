@@ -45,6 +45,13 @@ check
 run "no pixel within 400 to 800 nm" BRISATEC_PIXELS=2 BRISATEC_START_NM=300 BRISATEC_END_NM=900
 has "Error: set_selected_range failed, code="
 lacks "Done."
+lacks "left open"
+check
+
+run "integration time rejected" BRISATEC_MAX_INTEGRATION_US=20000
+has "Error: set_integration_time failed, code="
+lacks "Index"
+lacks "left open"
 check
 
 echo "$passed passed, $failed failed"
