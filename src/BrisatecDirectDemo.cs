@@ -161,7 +161,7 @@ class BrisatecDirectDemo
             uint curTime = 0;
             Require(brisatec_direct_get_integration_time(ref curTime), "get_integration_time");
             Console.WriteLine(string.Format("Current integration time: {0} us", curTime));
-            // A rejected value stops here, before the spectrum is read. 50000 us is 50 ms.
+            // A rejected value stops here, before the spectrum is read.
             Require(brisatec_direct_set_integration_time(50000), "set_integration_time"); // 50ms
 
             // 读取光谱
